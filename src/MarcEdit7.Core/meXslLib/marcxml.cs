@@ -735,7 +735,7 @@ namespace mengine60
 
             if (tmpVal1.Trim().Length != 0)
             {
-                tmpReturn = "=LDR  " + tmpVal1.Substring(0, 9) + (char)97 + tmpVal1.Substring(10) + "\n";
+                tmpReturn = "=LDR  " + tmpVal1.Substring(0, 9) + (char)97 + tmpVal1.Substring(10);
             }
             else
             {
