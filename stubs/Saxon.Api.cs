@@ -175,7 +175,6 @@ namespace Saxon.Api
 
         public void SetParameter(QName name, XdmValue value)
         {
-            pArguments.RemoveParam(name.LocalName, name.Uri);
             pArguments.AddParam(name.LocalName, name.Uri, value.Value);
         }
 

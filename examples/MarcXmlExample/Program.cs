@@ -10,7 +10,7 @@ namespace MarcXmlExample
     {
         private static int Main(string[] args)
         {
-            if (args.Length < 3)
+            if (args.Length < 3 || (args[0] == "xslt" || args[0] == "xquery") && args.Length < 4)
             {
                 Console.Error.WriteLine("usage: marc2xml IN.mrc OUT.xml | xml2mrk IN.xml OUT.mrk | xslt IN.xml OUT STYLE.xsl [saxon] [name=value ...] | xquery QUERY OUT BASEURI [METHOD] [name=value ...]");
                 return 2;
