@@ -71,7 +71,7 @@ namespace MarcXmlExample
         {
             Encoding bytes = Encoding.GetEncoding(1252);
             marcxml mx = new marcxml();
-            int count = 0;
+            int count = 0, failed = 0;
 
             using (StreamWriter sw = new StreamWriter(sDest, false, bytes))
             {
@@ -82,7 +82,12 @@ namespace MarcXmlExample
                         continue;
 
                     string xml = "";
-                    mx.sXMLFile(record, ref xml);
+                    if (mx.sXMLFile(record, ref xml) != 0)
+                    {
+                        failed++;
+                        Console.Error.WriteLine("record " + (count + failed) + " left out: " + mx.sXSLTError);
+                        continue;
+                    }
                     sw.Write(xml);
                     count++;
                 }
@@ -90,7 +95,7 @@ namespace MarcXmlExample
             }
 
             Console.WriteLine(count + " records");
-            return 0;
+            return failed == 0 ? 0 : 1;
         }
 
         private static Hashtable ReadPairs(string[] args, int start)

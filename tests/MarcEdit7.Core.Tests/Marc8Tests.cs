@@ -37,6 +37,10 @@ namespace MarcEdit7.Core.Tests
             string utf8 = Bytes(Record("12345", "10\u001FaCaf\u00C3\u00A9"));
             Assert.Equal(0, mx.sXMLFile(utf8, ref xml));
             Assert.Contains("<marc:subfield code=\"a\">Caf\u00C3\u00A9</marc:subfield>", xml);
+
+            string truncated = Record("12345", f245);
+            Assert.Equal(-1, mx.sXMLFile(truncated.Substring(0, truncated.Length - 20), ref xml));
+            Assert.NotEqual("", mx.sXSLTError);
         }
 
         [Theory]

@@ -36,6 +36,13 @@ namespace MarcEdit7.Core.Tests
                 "=245  1\\$aPrice {dollar}5$cMe.\n\n" +
                 "=LDR  00000nam a2200000Ia 4500\n=500  \\\\$aNo leader\n\n", File.ReadAllText(dest));
             Assert.True(mx.GenericLeaderGenerated);
+
+            string words = "";
+            for (int i = 0; i < 1700; i++)
+                words += "w" + i.ToString("0000") + " ";
+            File.WriteAllText(src, Slim + "<record><datafield tag=\"520\" ind1=\" \" ind2=\" \"><subfield code=\"a\">" + words + "</subfield></datafield></record></collection>");
+            Assert.Equal(1, mx.ReadMARCXML(src, dest));
+            Assert.Contains(" w1414 \n=520  \\\\$aw1415 ", File.ReadAllText(dest));
         }
 
         [Fact]
@@ -68,7 +75,8 @@ namespace MarcEdit7.Core.Tests
 
             Hashtable vars = new Hashtable();
             vars["who"] = "me";
-            Assert.Equal(0, mx.TransformXSLT(src, dest, xsl, false, vars));
+            using (new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(0, mx.TransformXSLT(src, dest, xsl, false, vars));
             Assert.Equal("|||me|x", File.ReadAllText(dest));
         }
 

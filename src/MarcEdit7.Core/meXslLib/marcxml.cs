@@ -306,7 +306,8 @@ namespace mengine60
             }
             catch (Exception e)
             {
-                return 0;
+                sXSLTError = e.ToString();
+                return -1;
             }
         }
     
@@ -556,7 +557,7 @@ namespace mengine60
                                                         if (splitPoint < 0 || splitPoint < 6000)
                                                         {
                                                             splitPoint = tmpfield.LastIndexOf(" ", 8500);
-                                                            splitPoint = splitPoint + 2;
+                                                            splitPoint = splitPoint + 1;
                                                         }
                                                         else
                                                         {
@@ -577,7 +578,7 @@ namespace mengine60
                                                                 if (splitPoint < 0 || splitPoint < 6000)
                                                                 {
                                                                     splitPoint = tmpfield.LastIndexOf(" ", 8500);
-                                                                    splitPoint = splitPoint + 2;
+                                                                    splitPoint = splitPoint + 1;
                                                                 }
                                                                 else
                                                                 {
@@ -753,7 +754,7 @@ namespace mengine60
 
         internal int TransformXSLT(string sSource, string sDest, string sXSLT, bool bRemote, Hashtable custom_vars = null)
         {
-            XmlTextReader xr = new XmlTextReader(new System.IO.FileStream(sSource, FileMode.Open));
+            XmlTextReader xr = new XmlTextReader(new System.IO.FileStream(sSource, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 
             XmlReader xrd = null;
             XmlReaderSettings xrds = null;
