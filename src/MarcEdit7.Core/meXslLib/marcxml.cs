@@ -928,14 +928,13 @@ namespace mengine60
                 return;
             }
 
-            var getSyntaxMethod2 = typeof(UriParser).GetMethod("GetSyntax", BindingFlags.Static | BindingFlags.NonPublic);
             var fieldInfo = typeof(UriParser).GetField("m_Flags", BindingFlags.Instance | BindingFlags.NonPublic);
 
-            if (getSyntaxMethod2 != null && fieldInfo != null)
+            if (fieldInfo != null)
             {
                 foreach (string scheme in new[] { "http", "https" })
                 {
-                    UriParser parser = (UriParser)getSyntaxMethod2.Invoke(null, new object[] { scheme });
+                    UriParser parser = (UriParser)getSyntaxMethod.Invoke(null, new object[] { scheme });
                     if (parser != null)
                     {
                         int flagsValue = (int)fieldInfo.GetValue(parser);
