@@ -199,13 +199,11 @@ namespace mengine60
             string tmpStr1="".PadRight(3);
             string tmp_ind ="".PadRight(2);
             string BlockLeader="".PadRight(24);
-	        string tmp_Data="";
 	        string BlockData="";
 	        string tmpStr="";
 	        int int_RecordLength=0;
 
             sXSLTError = "";
-	        System.Text.StringBuilder sb_MarcData = new System.Text.StringBuilder(10000);
   	        System.Text.StringBuilder sb2 = new System.Text.StringBuilder(3500);
             System.Text.StringBuilder sb1 = new System.Text.StringBuilder(100000);
 
@@ -240,7 +238,7 @@ namespace mengine60
                 intPos2 = Convert.ToInt32(sb2.ToString(IntPos, 5));
                 IntPos = IntPos + 5;
                //set string
-                tmpStr = BlockData.ToString().Substring(intPos2, IntCount3 - 1);
+                tmpStr = BlockData.Substring(intPos2, IntCount3 - 1);
               
                 if (IsNumeric(tmpStr1))
                 {
@@ -275,7 +273,7 @@ namespace mengine60
                 	IntPos = IntPos + 5;
 
                //set string
-                tmpStr = BlockData.ToString().Substring(intPos2, IntCount3 - 1);
+                tmpStr = BlockData.Substring(intPos2, IntCount3 - 1);
  
                 if (IsNumeric(tmpStr1))
                 {
@@ -381,7 +379,7 @@ namespace mengine60
         #region supportingfunctions
         private string ConvertUTF8(string s, Encoding custom_encoding = null)
         {
-            if (RecognizeUTF8(s.ToString().ToCharArray()) == 1)
+            if (RecognizeUTF8(s.ToCharArray()) == 1)
                 return s;
                
             marc82utf8.MARCDictionary md=new marc82utf8.MARCDictionary();
@@ -411,8 +409,7 @@ namespace mengine60
                 md.UTFNormalize = UTFNormalization;
                 s = md.MARC8UTF8(s);
             //reevaluate
-                byte[] b = new byte[s.Length];
-            b = System.Text.Encoding.UTF8.GetBytes(s);
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
             s = System.Text.Encoding.GetEncoding(1252).GetString(b);
 
             bool_AlreadyUTF8 = true;
