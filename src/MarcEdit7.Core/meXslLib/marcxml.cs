@@ -192,16 +192,16 @@ namespace mengine60
 
         public int sXMLFile(string str_MARC, ref string ret_string, Encoding custom_encoding = null)
         {
-            int IntQuote=0;
-            int IntCount3=0;
+            int IntDirectoryEnd=0;
+            int IntFieldLength=0;
             int IntPos=0; 
-            int intPos2=0;
-            string tmpStr1="".PadRight(3);
+            int IntFieldStart=0;
+            string tmpTag="".PadRight(3);
             string tmp_ind ="".PadRight(2);
             string BlockLeader="".PadRight(24);
 	        string BlockData="";
 	        string tmpStr="";
-	        int int_RecordLength=0;
+	        int int_IndicatorCount=0;
 
             sXSLTError = "";
   	        System.Text.StringBuilder sb2 = new System.Text.StringBuilder(3500);
@@ -221,79 +221,79 @@ namespace mengine60
                 sb2.Remove(0, 24);
 
                 if (IsNumeric(BlockLeader.Substring(10, 1)) == false)
-                    int_RecordLength = 2;
+                    int_IndicatorCount = 2;
                 else
-                    int_RecordLength = Convert.ToInt32(BlockLeader.Substring(10, 1)); 
+                    int_IndicatorCount = Convert.ToInt32(BlockLeader.Substring(10, 1)); 
 
-                IntQuote = sb2.ToString().IndexOf((char)0x1e);
-                BlockData = sb2.ToString().Substring(IntQuote + 1);
+                IntDirectoryEnd = sb2.ToString().IndexOf((char)0x1e);
+                BlockData = sb2.ToString().Substring(IntDirectoryEnd + 1);
 
-                sb2.Remove(IntQuote, sb2.Length - IntQuote);
+                sb2.Remove(IntDirectoryEnd, sb2.Length - IntDirectoryEnd);
  
                IntPos=0;
-                tmpStr1=sb2.ToString(0,3);
+                tmpTag=sb2.ToString(0,3);
                 IntPos = IntPos + 3;
-                IntCount3 = Convert.ToInt32(sb2.ToString(IntPos, 4));
+                IntFieldLength = Convert.ToInt32(sb2.ToString(IntPos, 4));
                 IntPos = IntPos + 4;
-                intPos2 = Convert.ToInt32(sb2.ToString(IntPos, 5));
+                IntFieldStart = Convert.ToInt32(sb2.ToString(IntPos, 5));
                 IntPos = IntPos + 5;
                //set string
-                tmpStr = BlockData.Substring(intPos2, IntCount3 - 1);
+                tmpStr = BlockData.Substring(IntFieldStart, IntFieldLength - 1);
               
-                if (IsNumeric(tmpStr1))
+                if (IsNumeric(tmpTag))
                 {
-                    if(Convert.ToInt32(tmpStr1) >= 10)
+                    if(Convert.ToInt32(tmpTag) >= 10)
                     {
                     //have to fix tags that don't have 2 indicator positions
-                    tmpStr = tmpStr.Substring(0, int_RecordLength).Replace(" ","\\") + tmpStr.Substring(int_RecordLength, tmpStr.Length - (int_RecordLength));
+                    tmpStr = tmpStr.Substring(0, int_IndicatorCount).Replace(" ","\\") + tmpStr.Substring(int_IndicatorCount, tmpStr.Length - (int_IndicatorCount));
                     }
                 }
                 else
                 {
-                    tmp_ind = tmpStr.Substring(0, int_RecordLength);
+                    tmp_ind = tmpStr.Substring(0, int_IndicatorCount);
                     if (tmp_ind.IndexOf((char)31) < 0)
                     {
                         tmp_ind = tmp_ind.Replace(" ", "\\");
-                        tmpStr = tmp_ind + tmpStr.Substring(int_RecordLength, tmpStr.Length - (int_RecordLength));
+                        tmpStr = tmp_ind + tmpStr.Substring(int_IndicatorCount, tmpStr.Length - (int_IndicatorCount));
                     }
                 }
 
-                tmpStr = ProcessRawMARC("=" + tmpStr1 + "  " + tmpStr, int_RecordLength); //This is done at a lower level
+                tmpStr = ProcessRawMARC("=" + tmpTag + "  " + tmpStr, int_IndicatorCount); //This is done at a lower level
              
                 sb1.Append("<" + mengine60.gstem + "record><" + mengine60.gstem + "leader>" + ReplaceEntities(ConvertUTF8(BlockLeader,custom_encoding)) + "</" + mengine60.gstem + "leader>\n" + tmpStr + "\n");
                 
 
                 while (IntPos < sb2.Length) 
                 {
-                    tmpStr1=sb2.ToString(IntPos, 3);
+                    tmpTag=sb2.ToString(IntPos, 3);
                		IntPos = IntPos + 3;
-                	IntCount3 = Convert.ToInt32(sb2.ToString(IntPos, 4));
+                	IntFieldLength = Convert.ToInt32(sb2.ToString(IntPos, 4));
                 	IntPos = IntPos + 4;
-                	intPos2 = Convert.ToInt32(sb2.ToString(IntPos, 5));
+                	IntFieldStart = Convert.ToInt32(sb2.ToString(IntPos, 5));
                 	IntPos = IntPos + 5;
 
                //set string
-                tmpStr = BlockData.Substring(intPos2, IntCount3 - 1);
+                tmpStr = BlockData.Substring(IntFieldStart, IntFieldLength - 1);
  
-                if (IsNumeric(tmpStr1))
+                if (IsNumeric(tmpTag))
                 {
-                    if (Convert.ToInt32(tmpStr1) >= 10)
+                    if (Convert.ToInt32(tmpTag) >= 10)
                     {
                         //have to fix tags that don't have 2 indicator positions
-                        tmpStr = tmpStr.Substring(0, int_RecordLength).Replace(" ", "\\") + tmpStr.Substring(int_RecordLength, tmpStr.Length - (int_RecordLength));
+                        tmpStr = tmpStr.Substring(0, int_IndicatorCount).Replace(" ", "\\") + tmpStr.Substring(int_IndicatorCount, tmpStr.Length - (int_IndicatorCount));
                     }
                 }
                 else
                 {
-                    tmp_ind = tmpStr.Substring(0, int_RecordLength);
+                    tmp_ind = tmpStr.Substring(0, int_IndicatorCount);
                     if (tmp_ind.IndexOf((char)31) < 0)
                     {
                         tmp_ind = tmp_ind.Replace(" ", "\\");
-                        tmpStr = tmp_ind + tmpStr.Substring(int_RecordLength, tmpStr.Length - (int_RecordLength));
+                        tmpStr = tmp_ind + tmpStr.Substring(int_IndicatorCount, tmpStr.Length - (int_IndicatorCount));
                     }
                 }
               
-                    tmpStr = ProcessRawMARC("=" + tmpStr1 + "  " + tmpStr, int_RecordLength, custom_encoding); //This is done at a lower level
+                    tmpStr = ProcessRawMARC("=" + tmpTag + "  " + tmpStr, int_IndicatorCount, custom_encoding); //This is done at a lower level
                     sb1.Append(tmpStr);
                     
                 }
@@ -312,7 +312,7 @@ namespace mengine60
         public string ProcessRawMARC(string tmp_Data, int int_ind, Encoding custom_encoding = null)
         {
             int IntPos = 0;
-            int int_ind2=0;
+            int int_Part=0;
             StringBuilder strReturn = new StringBuilder(tmp_Data.Length * 3);
             string tmpDelimiter="";
             string tmpInd="";
@@ -358,12 +358,12 @@ namespace mengine60
                 strReturn.Append(">");
 
 	            //this builds the subfield codes
-	            for (int_ind2 = 1; int_ind2 < strParts.Length; int_ind2++)
+	            for (int_Part = 1; int_Part < strParts.Length; int_Part++)
 	            {
-	                if (strParts[int_ind2].Length > 0)
+	                if (strParts[int_Part].Length > 0)
 	                {
-                	    tmpDelimiter=ReplaceEntities(strParts[int_ind2].Substring(0, 1));
-                	    strReturn.Append("<" + mengine60.gstem + "subfield code=\"" + tmpDelimiter + "\">" + ReplaceEntities(ConvertUTF8(strParts[int_ind2].Substring(1),custom_encoding)) + "</" + mengine60.gstem + "subfield>");
+                	    tmpDelimiter=ReplaceEntities(strParts[int_Part].Substring(0, 1));
+                	    strReturn.Append("<" + mengine60.gstem + "subfield code=\"" + tmpDelimiter + "\">" + ReplaceEntities(ConvertUTF8(strParts[int_Part].Substring(1),custom_encoding)) + "</" + mengine60.gstem + "subfield>");
 	                }
             	}
 
