@@ -474,11 +474,11 @@ namespace mengine60
             System.Text.UTF8Encoding utf = new System.Text.UTF8Encoding(false);
 
             StreamWriter swMarc = new StreamWriter(sDest, false, utf);
-            XmlTextReader desc;
+            XmlTextReader xr;
 
             try
             {
-                desc = new XmlTextReader(sSource);
+                xr = new XmlTextReader(sSource);
             }
             catch (Exception e)
             {
@@ -496,29 +496,29 @@ namespace mengine60
             string TempLeader = "";
             try
             {
-                while (desc.Read() == true)
+                while (xr.Read() == true)
                 {
-                    if (desc.NodeType == XmlNodeType.Element)
+                    if (xr.NodeType == XmlNodeType.Element)
                     {
-                        if (desc.LocalName == "record")
+                        if (xr.LocalName == "record")
                         {
-                            while (desc.Read() && desc.NodeType != XmlNodeType.EndElement)
+                            while (xr.Read() && xr.NodeType != XmlNodeType.EndElement)
                             {
-                                switch (desc.LocalName)
+                                switch (xr.LocalName)
                                 {
                                     case "leader":
-                                        if (desc.IsEmptyElement == false)
+                                        if (xr.IsEmptyElement == false)
                                         {
-                                            tmpfield = ProcessLeader(desc);
+                                            tmpfield = ProcessLeader(xr);
                                             TempLeader = tmpfield;
                                         }
 
                                         break;
                                     case "controlfield":
-                                        if (desc.IsEmptyElement == false)
+                                        if (xr.IsEmptyElement == false)
                                         {
                                             tmpfield = "";
-                                            tmpfield = ProcessControlNumber(desc);
+                                            tmpfield = ProcessControlNumber(xr);
                                             if (tmpfield.StartsWith("=008") == true && tmpfield.Length > 45)
                                             {
                                                 Offset06 = tmpfield.Substring(44, 1);
@@ -530,17 +530,17 @@ namespace mengine60
                                     case "datafield":
                                         if (truncate == false)
                                         {
-                                            if (desc.IsEmptyElement == false)
+                                            if (xr.IsEmptyElement == false)
                                             {
 
                                                 tmpfield = "";
-                                                tmpfield = ProcessDataField(desc);
+                                                tmpfield = ProcessDataField(xr);
                                            
-                                                while (desc.Read() && desc.NodeType != XmlNodeType.EndElement)
+                                                while (xr.Read() && xr.NodeType != XmlNodeType.EndElement)
                                                 {
-                                                    if (desc.LocalName == "subfield")
+                                                    if (xr.LocalName == "subfield")
                                                     {                                                  
-                                                        tmpfield += ProcessDataSubfield(desc);
+                                                        tmpfield += ProcessDataSubfield(xr);
                                                     }
                                                 }
 
@@ -659,18 +659,18 @@ namespace mengine60
                 sXSLTError = "LineNumber: " + xe.LineNumber.ToString() + "\nLine Position: " + xe.LinePosition.ToString() + "\n\n";
 
                 swMarc.Close();
-                desc.Close();
+                xr.Close();
                 return -1;
             }
             catch (Exception e)
             {
-                sXSLTError = "LineNumber: " + desc.LineNumber.ToString() + "\nLine Position: " + desc.LinePosition.ToString() + "\n\n";
+                sXSLTError = "LineNumber: " + xr.LineNumber.ToString() + "\nLine Position: " + xr.LinePosition.ToString() + "\n\n";
                 swMarc.Close();
-                desc.Close();
+                xr.Close();
                 return -1;
             }
                 swMarc.Close();
-                desc.Close();
+                xr.Close();
 
             return int_Count;
         }
@@ -786,19 +786,19 @@ namespace mengine60
                     case XSLT_ENGINE.MSXML:
                     default:
                         {
-                            XslCompiledTransform desc = new XslCompiledTransform();
+                            XslCompiledTransform xd = new XslCompiledTransform();
 
                             if (bRemote == true)
                             {
                                 XmlReader xr2 = XmlReader.Create(sXSLT, xrds);
-                                desc.Load(xr2, XsltSettings.TrustedXslt, new XmlUrlResolver());
+                                xd.Load(xr2, XsltSettings.TrustedXslt, new XmlUrlResolver());
 
                             }
                             else
                             {
                                 //Need to set the UrlResolver on MSXML - it is on by default.
 
-                                desc.Load(sXSLT, XsltSettings.TrustedXslt, new XmlUrlResolver());
+                                xd.Load(sXSLT, XsltSettings.TrustedXslt, new XmlUrlResolver());
                             }
 
                             XsltArgumentList xm = new XsltArgumentList();
@@ -818,7 +818,7 @@ namespace mengine60
 
                             }
 
-                            desc.Transform(xrd, xm, sw);
+                            xd.Transform(xrd, xm, sw);
 
                             sw.Close();
                             xrd.Close();
